@@ -263,3 +263,107 @@ class Recorder {
 class Failure : Exception {
 	public Failure(string message) : base(message) {}
 }
+
+// ----- Windows -----
+
+static class Native {
+	[StructLayout(LayoutKind.Sequential)]
+	public struct RECT { public int Left, Top, Right, Bottom; }
+
+	[DllImport("user32.dll", EntryPoint = "GetWindowRect", SetLastError = true)]
+	public static extern bool GetWindowRect(IntPtr window, out RECT rect);
+	[DllImport("user32.dll", EntryPoint = "PrintWindow", SetLastError = true)]
+	public static extern bool PrintWindow(IntPtr window, IntPtr context, int flags);
+}
+
+// ----- Start -----
+
+static class Hands {
+	static readonly Dictionary<string, Target> targets = new Dictionary<string, Target>();
+	static readonly Dictionary<string, List<Known>> known = new Dictionary<string, List<Known>>();
+	static readonly List<Recorder> recorders = new List<Recorder>();
+
+	// One JSON request a line from the host, one JSON answer a line back, until the input ends
+	static void Main() {
+		JavaScriptSerializer json = new JavaScriptSerializer();
+		StreamReader input = new StreamReader(new Std(true));
+		StreamWriter output = new StreamWriter(new Std(false));
+		output.AutoFlush = true;
+		string line;
+		while ((line = input.ReadLine()) != null) {
+			Dictionary<string, object> answer;
+			try {
+				answer = Answer(json.Deserialize<Dictionary<string, object>>(line));
+			} catch (Exception e) {
+				answer = new Dictionary<string, object>();
+				answer["error"] = e.Message;
+			}
+			output.WriteLine(json.Serialize(answer));
+		}
+	}
+
+	static Target Find(string app) {
+		Target target;
+		if (!targets.TryGetValue(app, out target)) throw new Failure("no target called " + app);
+		return target;
+	}
+
+	// Carries out one request
+	static Dictionary<string, object> Answer(Dictionary<string, object> request) {
+		string command = (string)request["do"];
+		Dictionary<string, object> answer = new Dictionary<string, object>();
+		if (command == "target") {
+			string app = (string)request["app"];
+			Target target = null;
+			foreach (AutomationElement each in AutomationElement.RootElement.FindAll(TreeScope.Children, Condition.TrueCondition)) {
+				if (each.Current.Name != app) continue;
+				target = new Target { Id = app, Window = new IntPtr(each.Current.NativeWindowHandle), Element = each };
+				target.Scale = request.ContainsKey("scale") ? Convert.ToDouble(request["scale"]) : 1;
+				Native.GetWindowRect(target.Window, out target.Rect);
+				break;
+			}
+			if (target == null) throw new Failure("no window called " + app);
+			targets[app] = target;
+			answer["id"] = target.Id; answer["width"] = target.Width; answer["height"] = target.Height;
+		} else if (command == "look") {
+			string app = (string)request["app"];
+			List<Known> found = new List<Known>();
+			List<Dictionary<string, object>> elements = new List<Dictionary<string, object>>();
+			foreach (AutomationElement each in Find(app).Element.FindAll(TreeScope.Descendants, Condition.TrueCondition)) {
+				Known one = new Known { Element = each, App = app, Role = each.Current.LocalizedControlType, Name = each.Current.Name };
+				found.Add(one);
+				Dictionary<string, object> shown = new Dictionary<string, object>();
+				shown["role"] = one.Role; shown["name"] = one.Name;
+				elements.Add(shown);
+			}
+			known[app] = found;
+			answer["elements"] = elements;
+		} else if (command == "record") {
+			string app = (string)request["app"];
+			Target target = Find(app);
+			Recorder recorder = new Recorder(app, target.Window, (string)request["path"], target.Width, target.Height,
+				Convert.ToInt32(request["rate"]), Convert.ToInt32(request["limit"]));
+			recorders.Add(recorder);
+			answer["path"] = recorder.FilePath; answer["width"] = recorder.Width; answer["height"] = recorder.Height;
+		} else if (command == "stop") {
+			string app = (string)request["app"];
+			Recorder recorder = recorders.Find(delegate(Recorder each) { return each.App == app; });
+			if (recorder == null) throw new Failure("nothing records " + app);
+			recorders.Remove(recorder);
+			answer["path"] = recorder.FilePath; answer["seconds"] = recorder.Stop(); answer["frames"] = recorder.Frames;
+		} else if (command == "frame") {
+			string path = (string)request["path"];
+			int rate;
+			List<KeyValuePair<long, int>> frames = Recorder.Index(path, out rate);
+			double at = Convert.ToDouble(request["at"]) * rate;
+			if (at < 0 || at >= frames.Count) throw new Failure("no frame at " + request["at"] + " s in " + path);
+			byte[] jpeg = new byte[frames[(int)at].Value];
+			using (FileStream file = File.OpenRead(path)) {
+				file.Position = frames[(int)at].Key;
+				file.Read(jpeg, 0, jpeg.Length);
+			}
+			answer["jpeg"] = Convert.ToBase64String(jpeg); answer["frames"] = frames.Count; answer["rate"] = rate;
+		} else throw new Failure("unknown command " + command);
+		return answer;
+	}
+}
