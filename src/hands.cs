@@ -302,6 +302,7 @@ static class Hands {
 		}
 	}
 
+	// The target kept under app
 	static Target Find(string app) {
 		Target target;
 		if (!targets.TryGetValue(app, out target)) throw new Failure("no target called " + app);
