@@ -331,7 +331,8 @@ static class Hands {
 			List<Known> found = new List<Known>();
 			List<Dictionary<string, object>> elements = new List<Dictionary<string, object>>();
 			foreach (AutomationElement each in Find(app).Element.FindAll(TreeScope.Descendants, Condition.TrueCondition)) {
-				Known one = new Known { Element = each, App = app, Role = each.Current.LocalizedControlType, Name = each.Current.Name };
+				AutomationElementInformation current = each.Current;
+				Known one = new Known { Element = each, App = app, Role = current.LocalizedControlType, Name = current.Name };
 				found.Add(one);
 				Dictionary<string, object> shown = new Dictionary<string, object>();
 				shown["role"] = one.Role; shown["name"] = one.Name;
@@ -358,9 +359,10 @@ static class Hands {
 			List<KeyValuePair<long, int>> frames = Recorder.Index(path, out rate);
 			double at = Convert.ToDouble(request["at"]) * rate;
 			if (at < 0 || at >= frames.Count) throw new Failure("no frame at " + request["at"] + " s in " + path);
-			byte[] jpeg = new byte[frames[(int)at].Value];
+			KeyValuePair<long, int> spot = frames[(int)at];
+			byte[] jpeg = new byte[spot.Value];
 			using (FileStream file = File.OpenRead(path)) {
-				file.Position = frames[(int)at].Key;
+				file.Position = spot.Key;
 				file.Read(jpeg, 0, jpeg.Length);
 			}
 			answer["jpeg"] = Convert.ToBase64String(jpeg); answer["frames"] = frames.Count; answer["rate"] = rate;
