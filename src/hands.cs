@@ -110,6 +110,7 @@ class Recorder {
 	private readonly DateTime started = DateTime.Now;
 	private long movi;
 	private bool finished;
+	private Exception failed;
 
 	public Recorder(string app, IntPtr window, string path, int width, int height, int rate, int limit) {
 		App = app;
@@ -119,7 +120,8 @@ class Recorder {
 		Height = height;
 		this.rate = rate;
 		this.limit = limit;
-		file = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+		// A buffer of 1 writes at once, so a picture that fails partway is not kept to be written later
+		file = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, 1);
 		Head();
 		taking = new Thread(Take) { IsBackground = true };
 		taking.Start();
@@ -180,14 +182,23 @@ class Recorder {
 								// closed the file.
 								if (ending) break;
 								byte[] bytes = encoded.ToArray();
+								long at = file.Position;
+								try {
+									Four("00dc"); Int(bytes.Length);
+									file.Write(bytes, 0, bytes.Length);
+									// RIFF chunks start on even offsets, so an odd-length picture gets
+									// one pad byte. Index skips it the same way.
+									if (bytes.Length % 2 == 1) file.WriteByte(0);
+									file.Flush();
+								} catch (Exception) {
+									// A picture that is written only in part is cut off again, so the
+									// index and the file hold whole pictures only.
+									file.SetLength(at);
+									throw;
+								}
 								// The first frame lands at offset 4: its chunk header starts right
 								// after the "movi" fourcc.
-								places.Add(new KeyValuePair<long, int>(file.Position - movi, bytes.Length));
-								Four("00dc"); Int(bytes.Length);
-								file.Write(bytes, 0, bytes.Length);
-								// RIFF chunks start on even offsets, so an odd-length picture gets
-								// one pad byte. Index skips it the same way.
-								if (bytes.Length % 2 == 1) file.WriteByte(0);
+								places.Add(new KeyValuePair<long, int>(at - movi, bytes.Length));
 								Frames++;
 							}
 						}
@@ -198,7 +209,8 @@ class Recorder {
 			int pause = (int)wait.TotalMilliseconds;
 			if (pause > 0) Thread.Sleep(pause);
 		}
-		Finish();
+		// A failure here is kept for Stop to answer, rather than ending the whole program
+		try { Finish(); } catch (Exception e) { failed = e; }
 	}
 
 	// The picture index goes at the end; the lengths up front get filled in then
@@ -234,6 +246,7 @@ class Recorder {
 		// later write is refused by the ending check.
 		taking.Join(5000);
 		Finish();
+		if (failed != null) throw failed;
 		return Math.Min((DateTime.Now - started).TotalSeconds, limit);
 	}
 
