@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Automation;
-
-using Msft = System.Runtime.InteropServices.Marshal;
 
 // ----- Pipe to the host -----
 
@@ -45,7 +41,7 @@ sealed class Std : Stream {
 				if (transfer(handle, IntPtr.Add(hold.AddrOfPinnedObject(), offset), count, out done, ref pending)) return done;
 				// 997 is ERROR_IO_PENDING: the transfer was queued, so wait on it below. Any other
 				// error counts as zero bytes moved.
-				if (Msft.GetLastWin32Error() != 997) return 0;
+				if (Marshal.GetLastWin32Error() != 997) return 0;
 				return GetOverlappedResult(handle, ref pending, out done, true) ? done : 0;
 			}
 		} finally { hold.Free(); }
