@@ -168,7 +168,7 @@ class Recorder {
 					using (System.IO.MemoryStream encoded = new System.IO.MemoryStream()) {
 						bool done;
 						using (System.Drawing.Graphics canvas = System.Drawing.Graphics.FromImage(shot)) {
-							IntPtr faces = canvas.GetHdc(); done = Native.PrintWindow(window, faces, 2); canvas.ReleaseHdc(faces);
+							IntPtr context = canvas.GetHdc(); done = Native.PrintWindow(window, context, 2); canvas.ReleaseHdc(context);
 						}
 						if (done) {
 							using (System.Drawing.Graphics cut = System.Drawing.Graphics.FromImage(small)) cut.DrawImage(shot, 0, 0, Width, Height);
