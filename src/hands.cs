@@ -161,11 +161,11 @@ class Recorder {
 			// deadline.
 			DateTime due = started.AddMilliseconds((Frames + 1) * period);
 			try {
-				Native.RECT edge; bool found = Native.GetWindowRect(window, out edge);
-				if (found && edge.Right - edge.Left > 0 && edge.Bottom - edge.Top > 0) {
+				Native.RECT edge;
+				if (Native.GetWindowRect(window, out edge) && edge.Right - edge.Left > 0 && edge.Bottom - edge.Top > 0) {
 					using (System.Drawing.Bitmap shot = new System.Drawing.Bitmap(edge.Right - edge.Left, edge.Bottom - edge.Top, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
 					using (System.Drawing.Bitmap small = new System.Drawing.Bitmap(Width, Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
-					using (System.IO.MemoryStream encoded = new System.IO.MemoryStream()) {
+					using (MemoryStream encoded = new MemoryStream()) {
 						bool done;
 						using (System.Drawing.Graphics canvas = System.Drawing.Graphics.FromImage(shot)) {
 							IntPtr context = canvas.GetHdc(); done = Native.PrintWindow(window, context, 2); canvas.ReleaseHdc(context);
@@ -201,8 +201,7 @@ class Recorder {
 					}
 				}
 			} catch (Exception) {}
-			TimeSpan wait = due - DateTime.Now;
-			int pause = (int)wait.TotalMilliseconds;
+			int pause = (int)(due - DateTime.Now).TotalMilliseconds;
 			if (pause > 0) Thread.Sleep(pause);
 		}
 		// A failure here is kept for Stop to answer, rather than ending the whole program
